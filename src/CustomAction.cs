@@ -9,7 +9,7 @@ using Microsoft.Win32;
 namespace Solredex.CC.Installer
 {
     [RunInstaller(true)]
-    public class CustomAction : Installer
+    public class CustomAction : System.Configuration.Install.Installer
     {
         private System.ComponentModel.IContainer components;
 

@@ -63,6 +63,8 @@ namespace Solredex.CC.Installer
         {
             string targetDir = this.Context.Parameters["targetdir"].Trim();
             string appDocPath = this.Context.Parameters["appdocpath"].Trim();
+            AddInstallPathKey(targetDir);
+            AddDocumentPathKey(appDocPath);
         }
 
         private void AddFirewall()
@@ -135,6 +137,7 @@ namespace Solredex.CC.Installer
 
         private void RemoveRegistry()
         {
+            RemoveSubKey(@"SOFTWARE\DALVELIN\CallingCards");
         }
 
         private void RemoveFirewall()

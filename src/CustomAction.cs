@@ -161,6 +161,10 @@ namespace Solredex.CC.Installer
                 Software.Windows.Security.Firewall.RemoveRule("CC人脉通讯", targetDir + "CC.exe");
                 Software.Windows.Security.Firewall.RemoveRule("CC人脉通讯", targetDir + "CC.exe");
             }
+            else
+            {
+                Software.Windows.Security.Firewall.RemoveApplicationRule(targetDir + "CC.exe");
+            }
         }
 
         private void RemoveEnvironmentVariable()

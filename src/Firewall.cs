@@ -53,6 +53,14 @@ namespace Software.Windows.Security
         }
 
         /// <summary>
+        /// 删除应用程序例外（Windows 5）
+        /// </summary>
+        public static void RemoveApplicationRule(string applicationName)
+        {
+            Create("HNetCfg.FwMgr").LocalPolicy.CurrentProfile.AuthorizedApplications.Remove(applicationName);
+        }
+
+        /// <summary>
         /// 删除一条该名称且程序路径相同的规则
         /// </summary>
         public static void RemoveRule(string name, string applicationName)

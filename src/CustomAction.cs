@@ -231,7 +231,7 @@ namespace Solredex.CC.Installer
             try
             {
                 // Opening for write under LocalMachine requires administrator rights, and any
-                // failure is swallowed by the empty catch.
+                // failure is passed on to the caller.
                 using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\DALVELIN\CallingCards", true))
                 {
                     if (key == null)
@@ -250,7 +250,7 @@ namespace Solredex.CC.Installer
             }
             catch (System.Exception)
             {
-                
+                throw;
             }
         }
 
@@ -279,7 +279,7 @@ namespace Solredex.CC.Installer
             }
             catch (System.Exception)
             {
-                
+                throw;
             }
         }
 

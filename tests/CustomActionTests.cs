@@ -84,6 +84,26 @@ public class CustomActionTests : IDisposable
     }
 
     [Fact]
+    public void InstallAndThePathKeyCallsPassOnAFailedRegistryWrite()
+    {
+        // A file in place of the key's folder in Mono's registry store makes the write fail.
+        string blocked = "/etc/mono/registry/LocalMachine/software/dalvelin/callingcards";
+        Registry.LocalMachine.CreateSubKey(@"SOFTWARE\DALVELIN").Dispose();
+        File.WriteAllText(blocked, "");
+        try
+        {
+            CustomAction action = Action();
+            Assert.IsAssignableFrom<IOException>(Record.Exception(() => action.Install(new Hashtable())));
+            Assert.IsAssignableFrom<IOException>(Record.Exception(() => action.AddInstallPathKey(dir)));
+            Assert.IsAssignableFrom<IOException>(Record.Exception(() => action.AddDocumentPathKey(dir)));
+        }
+        finally
+        {
+            File.Delete(blocked);
+        }
+    }
+
+    [Fact]
     public void UninstallWithoutSavedStateLeavesTheKey()
     {
         CustomAction action = Action();

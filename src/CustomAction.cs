@@ -108,7 +108,6 @@ namespace Solredex.CC.Installer
             {
                 str = new List<string>(s.Split(new char[] { ';' }));
             }
-            Int32 i = 0;
             bool check = false;
             // The match is an exact, case-sensitive comparison against each entry, so an entry
             // that differs only in case or in a trailing separator counts as absent and is
@@ -120,7 +119,6 @@ namespace Solredex.CC.Installer
                     check = true;
                     break;
                 }
-                i++;
             }
             if (check == false)
             {

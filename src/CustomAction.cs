@@ -99,7 +99,7 @@ namespace Solredex.CC.Installer
             // "commonfolder" must end with a separator; the folder name is appended directly, so
             // this string must match the one built in RemoveEnvironmentVariable exactly or removal
             // will not find the entry.
-            string targetDir = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
+            string sharedFolder = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
             List<string> str = new List<string>();
             // Only the per-user PATH is read and written, so the machine-wide PATH is never
             // touched.
@@ -114,7 +114,7 @@ namespace Solredex.CC.Installer
             // appended again.
             foreach (string d in str)
             {
-                if (d == targetDir)
+                if (d == sharedFolder)
                 {
                     check = true;
                     break;
@@ -122,7 +122,7 @@ namespace Solredex.CC.Installer
             }
             if (check == false)
             {
-                str.Add(targetDir);
+                str.Add(sharedFolder);
                 s = string.Join(";", str);
                 // Writing the User target persists the value, but processes that are already
                 // running keep their old PATH.
@@ -130,7 +130,7 @@ namespace Solredex.CC.Installer
             }
             // This changes the working directory of the installer process itself, so later
             // relative paths in this process resolve against the shared folder.
-            System.Environment.CurrentDirectory = targetDir;
+            System.Environment.CurrentDirectory = sharedFolder;
         }
 
         private void RemoveRegistry()
@@ -167,7 +167,7 @@ namespace Solredex.CC.Installer
 
         private void RemoveEnvironmentVariable()
         {
-            string targetDir = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
+            string sharedFolder = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
             List<string> str = new List<string>();
             string s = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
             if (s != null)
@@ -179,7 +179,7 @@ namespace Solredex.CC.Installer
             // Only the first exact match is removed; duplicate entries stay in PATH.
             foreach (string d in str)
             {
-                if (d == targetDir)
+                if (d == sharedFolder)
                 {
                     check = true;
                     break;

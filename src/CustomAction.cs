@@ -100,19 +100,19 @@ namespace Solredex.CC.Installer
             // this string must match the one built in RemoveEnvironmentVariable exactly or removal
             // will not find the entry.
             string sharedFolder = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
-            List<string> str = new List<string>();
+            List<string> entries = new List<string>();
             // Only the per-user PATH is read and written, so the machine-wide PATH is never
             // touched.
             string s = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
             if (s != null)
             {
-                str = new List<string>(s.Split(new char[] { ';' }));
+                entries = new List<string>(s.Split(new char[] { ';' }));
             }
             bool check = false;
             // The match is an exact, case-sensitive comparison against each entry, so an entry
             // that differs only in case or in a trailing separator counts as absent and is
             // appended again.
-            foreach (string d in str)
+            foreach (string d in entries)
             {
                 if (d == sharedFolder)
                 {
@@ -122,8 +122,8 @@ namespace Solredex.CC.Installer
             }
             if (check == false)
             {
-                str.Add(sharedFolder);
-                s = string.Join(";", str);
+                entries.Add(sharedFolder);
+                s = string.Join(";", entries);
                 // Writing the User target persists the value, but processes that are already
                 // running keep their old PATH.
                 System.Environment.SetEnvironmentVariable("PATH", s, EnvironmentVariableTarget.User);
@@ -168,16 +168,16 @@ namespace Solredex.CC.Installer
         private void RemoveEnvironmentVariable()
         {
             string sharedFolder = this.Context.Parameters["commonfolder"].Trim() + "CallingCards";
-            List<string> str = new List<string>();
+            List<string> entries = new List<string>();
             string s = System.Environment.GetEnvironmentVariable("PATH", EnvironmentVariableTarget.User);
             if (s != null)
             {
-                str = new List<string>(s.Split(new char[] { ';' }));
+                entries = new List<string>(s.Split(new char[] { ';' }));
             }
             Int32 i = 0;
             bool check = false;
             // Only the first exact match is removed; duplicate entries stay in PATH.
-            foreach (string d in str)
+            foreach (string d in entries)
             {
                 if (d == sharedFolder)
                 {
@@ -188,9 +188,9 @@ namespace Solredex.CC.Installer
             }
             if (check)
             {
-                str.RemoveAt(i);
+                entries.RemoveAt(i);
                 // Joining after the removal keeps every other entry in its original order.
-                s = string.Join(";", str);
+                s = string.Join(";", entries);
                 System.Environment.SetEnvironmentVariable("PATH", s, EnvironmentVariableTarget.User);
             }
         }
